@@ -134,10 +134,9 @@ public class SetupTests : IDisposable
     [Fact]
     public void RefusalsWriteNothing()
     {
-        string before = null;
         Action<string> refused = delegate (string why)
         {
-            before = Snap(AppData) + Snap(Target);
+            string before = Snap(AppData) + Snap(Target);
             Assert.Equal(1, Install()); Assert.Contains(why, OneLogLine("ERR "));
             Assert.Equal(before, Snap(AppData) + Snap(Target));
         };
