@@ -73,7 +73,8 @@ internal static class Setup
                                 TextAlign = HorizontalAlignment.Center };
         var cpy = new Button { Text = "번호 복사", Location = new Point(350, 58), Size = new Size(120, 40) };
                cpy.Click += delegate {
-                    try { Clipboard.SetText(num.Text); } catch { }
+                    try { Clipboard.SetText(num.Text); }
+                    catch { MessageBox.Show(f, "컴퓨터 번호를 복사하지 못했습니다.\n번호를 적어 두었다가 보내 주십시오.", "전개도"); return; }
                     MessageBox.Show(f, "컴퓨터 번호를 복사했습니다.\n"
                         + "나중에 키가 필요할 때 이 번호를 만든 분께 보내 주십시오.", "전개도");
                 };
