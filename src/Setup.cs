@@ -95,7 +95,7 @@ static class Setup
     static Form MakeForm(int[] mm)
     {
         Form f = new Form();
-        f.Text = T("전개도 캐디안 전용판 설치   · CADian Folder 1 · 판 " + SetupVer.Ver, "CADian Folder 1 Setup   · build " + SetupVer.Ver);
+        f.Text = T("전개도 캐디안 전용판 설치   · CADian Folder " + SetupVer.Major + " · 판 " + SetupVer.Ver, "CADian Folder " + SetupVer.Major + " Setup   · build " + SetupVer.Ver);
         f.ClientSize = new Size(560, 360); f.FormBorderStyle = FormBorderStyle.FixedDialog;
         f.MaximizeBox = false; f.StartPosition = FormStartPosition.CenterScreen; f.Font = Norm;
 
